@@ -36,7 +36,7 @@ namespace Skype4bControls
             "bColor", typeof(Brush), typeof(ContactCard),
             new PropertyMetadata(Brushes.DodgerBlue));
         /// <summary>
-        /// Per-instance contact; the embedded status control holds its own, shared static copy.
+        /// Per-instance contact; the embedded status control holds its own copy.
         /// </summary>
         private Contact c;
         private Dispatcher dispatcher;
@@ -96,8 +96,7 @@ namespace Skype4bControls
             {
 
                 dispatcher = Dispatcher.CurrentDispatcher;
-                // Hands on client and URI before the status control loads; setting the URI already
-                // replaces that control's shared contact.
+                // Hands on client and URI before the status control loads.
                 myStatus.lyncClient = p_lyncClient;
                 myStatus.lyncSource = lyncSource;
                 c = p_lyncClient.ContactManager.GetContactByUri(lyncSource);

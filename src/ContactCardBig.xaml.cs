@@ -228,11 +228,10 @@ namespace Skype4bControls
                     {
                         string dtime = " ";
                         DateTime until = (DateTime)c.GetContactInformation(ContactInformationType.IdleStartTime);
-                        // The span is idle start minus now. For example, an idle start 90 minutes
-                        // ahead gives 1.5 hours, which rounds to "2 Hours"; 30 minutes gives "30
-                        // Minutes". For a start time in the past, the span and the number shown
-                        // are negative.
-                        TimeSpan until_span = until.Subtract(DateTime.Now);
+                        // The span is now minus the idle start. For example, an idle start 90
+                        // minutes ago gives 1.5 hours, which rounds to "2 Hours"; 30 minutes ago
+                        // gives "30 Minutes".
+                        TimeSpan until_span = DateTime.Now.Subtract(until);
                         // Only spans over one hour are shown in hours; exactly one hour or less is
                         // shown in minutes.
                         if (until_span.TotalHours > 1)

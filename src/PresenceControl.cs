@@ -74,8 +74,8 @@ namespace Skype4bControls
             // availability is published.
             if (comboStatus.SelectedItem != null && comboStatus.SelectedItem.ToString() != "Away")
             {
-                // The personal-note text box is passed as the activity argument, so a non-empty
-                // note is published as ActivityId.
+                // The personal-note text box is passed as the note argument, so a non-empty note
+                // is published as PersonalNote.
                 SetCurrentUserAvail(getAvail(comboStatus.SelectedItem.ToString()), newStatus.Text);
             }
         }
@@ -203,7 +203,7 @@ namespace Skype4bControls
         }
 
 
-        private void SetCurrentUserAvail(Microsoft.Lync.Model.ContactAvailability newState, string activityId)
+        private void SetCurrentUserAvail(Microsoft.Lync.Model.ContactAvailability newState, string personalNote)
         {
             try
             {
@@ -214,9 +214,9 @@ namespace Skype4bControls
                 {
                     publishedInformation.Add(PublishableContactInformationType.Availability, newState);
                 }
-                if (!string.IsNullOrEmpty(activityId))
+                if (!string.IsNullOrEmpty(personalNote))
                 {
-                    publishedInformation.Add(PublishableContactInformationType.ActivityId, activityId);
+                    publishedInformation.Add(PublishableContactInformationType.PersonalNote, personalNote);
                 }
                 if (!string.IsNullOrEmpty(ActivToPub))
                 {

@@ -20,32 +20,26 @@ namespace Skype4bControls
     public partial class UserControl1 : UserControl
     {
      
-        /// <summary>
-        /// Registered with StatusControl as owner, not UserControl1, so these properties only
-        /// resolve on StatusControl instances; the CLR wrappers below call GetValue on this control
-        /// with the same keys.
-        /// </summary>
         public static readonly DependencyProperty PlyncClient = DependencyProperty.Register(
-            "lyncClient", typeof(LyncClient), typeof(StatusControl), new PropertyMetadata(default(LyncClient)));
+            "lyncClient", typeof(LyncClient), typeof(UserControl1), new PropertyMetadata(default(LyncClient)));
 
 
 
         /// <summary>
-        /// Changing the URI replaces the shared static contact at once, before Loaded runs, for
-        /// every instance of this control.
+        /// Changing the URI replaces this control's contact at once, before Loaded runs.
         /// </summary>
         public static readonly DependencyProperty PlyncSource = DependencyProperty.Register(
-            "lyncSource", typeof(string), typeof(StatusControl),
+            "lyncSource", typeof(string), typeof(UserControl1),
             new PropertyMetadata(string.Empty, textChangedCallBack));
 
       
         public static readonly DependencyProperty _height = DependencyProperty.Register(
-            "picHeight", typeof(string), typeof(StatusControl),
+            "picHeight", typeof(string), typeof(UserControl1),
             new PropertyMetadata(string.Empty));
 
 
         public static readonly DependencyProperty _width = DependencyProperty.Register(
-            "picWidth", typeof(string), typeof(StatusControl),
+            "picWidth", typeof(string), typeof(UserControl1),
             new PropertyMetadata(string.Empty));
 
         /// <summary>
@@ -53,17 +47,17 @@ namespace Skype4bControls
         /// consumer reads it.
         /// </summary>
         public static readonly DependencyProperty bColor = DependencyProperty.Register(
-            "bColor", typeof(Brush), typeof(StatusControl),
+            "bColor", typeof(Brush), typeof(UserControl1),
             new PropertyMetadata(Brushes.DodgerBlue));
 
    
         public static readonly DependencyProperty _corner = DependencyProperty.Register(
-            "corner", typeof(string), typeof(StatusControl),
+            "corner", typeof(string), typeof(UserControl1),
             new PropertyMetadata(string.Empty));
 
       
         public static readonly DependencyProperty _center = DependencyProperty.Register(
-            "center", typeof(string), typeof(StatusControl),
+            "center", typeof(string), typeof(UserControl1),
             new PropertyMetadata(string.Empty));
 
         /// <summary>
@@ -103,11 +97,7 @@ namespace Skype4bControls
             set { SetValue(PlyncClient, value); }
         }
 
-        /// <summary>
-        /// Static, so all instances share one contact: the last URI set or loaded wins, and event
-        /// wiring and status reads on other instances use that contact.
-        /// </summary>
-        public static Contact c;
+        public Contact c;
 
         private ContactSubscription cs;
 
@@ -128,7 +118,7 @@ namespace Skype4bControls
         {
             
             LyncClient lyncClient = LyncClient.GetClient();
-            c = lyncClient.ContactManager.GetContactByUri((string)args.NewValue);
+            ((UserControl1)property).c = lyncClient.ContactManager.GetContactByUri((string)args.NewValue);
         }
 
 
@@ -158,7 +148,7 @@ namespace Skype4bControls
                 }
                 try
                 {
-                    // An unknown URI leaves the previous value of the static contact in place.
+                    // An unknown URI leaves the previous contact in place.
                     c = lyncClient.ContactManager.GetContactByUri(lyncSource);
                 }
                 catch

@@ -20,7 +20,7 @@ namespace Microsoft.Lync.Model
 
     public enum PublishableContactInformationType
     {
-        Availability, ActivityId, ActivityPublishingChoice
+        Availability, PersonalNote, ActivityPublishingChoice
     }
 
     public enum ContactAvailability
