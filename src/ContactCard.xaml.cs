@@ -39,6 +39,7 @@ namespace Skype4bControls
         /// Per-instance contact; the embedded status control holds its own copy.
         /// </summary>
         private Contact c;
+        private ContactSubscription cs;
         private Dispatcher dispatcher;
 
         public string lyncSource
@@ -88,7 +89,9 @@ namespace Skype4bControls
             }
             catch
             {
-                p_lyncClient = LyncClient.GetClient();
+                // Retries the same call once; a second failure means no client runs, and loading
+                // stops.
+                try { p_lyncClient = LyncClient.GetClient(); } catch { return; }
                     
             }
 
@@ -99,6 +102,8 @@ namespace Skype4bControls
                 // Hands on client and URI before the status control loads.
                 myStatus.lyncClient = p_lyncClient;
                 myStatus.lyncSource = lyncSource;
+                // The handler comes off the previous contact first, so a reload adds no second one.
+                if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
                 c = p_lyncClient.ContactManager.GetContactByUri(lyncSource);
                 // The event can arrive on a client thread; the handler only marshals to the
                 // dispatcher.
@@ -128,13 +133,17 @@ namespace Skype4bControls
      
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            // Loaded attaches the handler again when the card comes back.
+            if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
         }
 
         private void subscribe()
         {
             try
             {
-            ContactSubscription cs = p_lyncClient.ContactManager.CreateSubscription();
+            // A reload replaces the subscription, so the previous one is ended first.
+            if (cs != null) { cs.Unsubscribe(); }
+            cs = p_lyncClient.ContactManager.CreateSubscription();
             cs.AddContact(c);
             List<ContactInformationType> forGetCI = new List<ContactInformationType>();
             forGetCI.Add(ContactInformationType.Availability);
@@ -156,8 +165,8 @@ namespace Skype4bControls
             forGetCI.Add(ContactInformationType.FirstName);
             forGetCI.Add(ContactInformationType.LastName);
             // Unlike the status control, no Photo or PersonalNote is requested; the note is still
-            // read in the handler and may be empty until the client has it. The subscription is a
-            // local, and no reference is kept after this method.
+            // read in the handler and may be empty until the client has it. The subscription is
+            // kept in a field while the card lives.
             cs.Subscribe(ContactSubscriptionRefreshRate.Low, forGetCI);
             }
 

@@ -43,6 +43,7 @@ namespace Skype4bControls
         #region Initialization
 
         private Contact c;
+        private ContactSubscription subscription;
         Dispatcher dispatcher;
 
         public ContactCardBig()
@@ -70,7 +71,9 @@ namespace Skype4bControls
             }
             catch
             {
-                p_lyncClient = LyncClient.GetClient(false);
+                // Retries the same call once; a second failure means no client runs, and loading
+                // stops.
+                try { p_lyncClient = LyncClient.GetClient(false); } catch { return; }
             }
 
             try
@@ -79,10 +82,10 @@ namespace Skype4bControls
                 myStatus.lyncClient = p_lyncClient;
                 myStatus.lyncSource = lyncSource;
                 // lyncSource must be a SIP URI the contact manager can resolve. Any failure from
-                // here on is swallowed, leaving the card partly filled.
+                // here on is swallowed, leaving the card partly filled. The handler comes off the
+                // previous contact first, so repeated loads through reloadStatus add no second one.
+                if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
                 c = p_lyncClient.ContactManager.GetContactByUri(lyncSource);
-                // Each load adds another handler to the same contact, so repeated loads through
-                // reloadStatus lead to repeated refreshes for each change.
                 c.ContactInformationChanged += new EventHandler<ContactInformationChangedEventArgs>(c_ContactInformationChanged);
                 // The URI is shown until the display name arrives.
                 userName.Text = c.Uri;
@@ -110,15 +113,18 @@ namespace Skype4bControls
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            // Loaded attaches the handler again when the card comes back.
+            if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
         }
 
         private void subscribe()
         {
             try
             {
-                ContactSubscription subscription;
                 // The subscription asks the server to push updates for the listed fields.
-                // PersonalNote and Company are read in the handler but are not in this list.
+                // PersonalNote and Company are read in the handler but are not in this list. A
+                // reload replaces the subscription, so the previous one is ended first.
+                if (subscription != null) { subscription.Unsubscribe(); }
                 subscription = p_lyncClient.ContactManager.CreateSubscription();
                 subscription.AddContact(c);
 
@@ -583,8 +589,10 @@ namespace Skype4bControls
             try
             {
                 // An empty string is passed as the meeting subject, leaving the scheduling window
-                // to supply its own.
-                p_lyncClient.Utilities.BeginScheduleMeeting(c, "", myar => { p_lyncClient.Utilities.EndScheduleMeeting(myar); }, null);
+                // to supply its own. The callback runs on an SDK thread, so it uses the client taken
+                // here and swallows a failed or cancelled scheduling.
+                LyncClient client = p_lyncClient;
+                client.Utilities.BeginScheduleMeeting(c, "", myar => { try { client.Utilities.EndScheduleMeeting(myar); } catch { } }, null);
             }
             catch
             {

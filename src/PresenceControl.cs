@@ -54,6 +54,7 @@ namespace Skype4bControls
         private string ActivToPub = "";
 
         Contact c;
+        ContactSubscription cs;
         Dispatcher dispatcher;
 
         public PresenceControl()
@@ -93,10 +94,9 @@ namespace Skype4bControls
                 actName.Foreground = _bColor;
 
                 c = p_lyncClient.Self.Contact;
-                c.ContactInformationChanged += (cs, ce) =>
-                {
-                    c_ContactInformationChanged(null, null);
-                };
+                // Taken off first, so a second load adds no second handler.
+                c.ContactInformationChanged -= c_ContactInformationChanged;
+                c.ContactInformationChanged += c_ContactInformationChanged;
                 subscribe();
 
                 loadCombo();
@@ -240,9 +240,9 @@ namespace Skype4bControls
         {
             try
             {
-                // The subscription is held only in a local here, and each call creates a new one
-                // for the same contact.
-                ContactSubscription cs = p_lyncClient.ContactManager.CreateSubscription();
+                // Each call replaces the subscription, so the previous one is ended first.
+                if (cs != null) { cs.Unsubscribe(); }
+                cs = p_lyncClient.ContactManager.CreateSubscription();
                 cs.AddContact(c);
                 List<ContactInformationType> cList = new List<ContactInformationType>();
                 cList.Add(ContactInformationType.Availability);
@@ -285,10 +285,8 @@ namespace Skype4bControls
                     actName.Foreground = _bColor;
 
                     c = p_lyncClient.Self.Contact;
-                    c.ContactInformationChanged += (cs, ce) =>
-                    {
-                        c_ContactInformationChanged(null, null);
-                    };
+                    c.ContactInformationChanged -= c_ContactInformationChanged;
+                    c.ContactInformationChanged += c_ContactInformationChanged;
                     subscribe();
 
                     myStatus.reloadStatus();
@@ -299,12 +297,12 @@ namespace Skype4bControls
             try
             {
                 // Retries the subscription and the refresh 20 seconds later on a worker thread.
-                // c_ContactInformationChanged posts its own work to the UI dispatcher, so it may
-                // be called from here.
+                // subscribe reads the client property, so it runs on the UI dispatcher;
+                // c_ContactInformationChanged posts its own work there, so it may be called here.
                 Task.Factory.StartNew(() =>
                 {
                     Thread.Sleep(20000);
-                    subscribe();
+                    this.Dispatcher.BeginInvoke(new Action(subscribe));
                     c_ContactInformationChanged(null, null);
                 });
             }

@@ -210,11 +210,10 @@ namespace Skype4bControls
                             statusPhoto.Clip = myElipseGeothumb;
                         }
                         catch { }
-                        // The change handler is attached after the badge is sized, and each pass
-                        // through beginThread attaches another one.
-                        c.ContactInformationChanged += (cs, ce) => {
-                            c_ContactInformationChanged(null, null);
-                        };
+                        // The change handler is attached after the badge is sized; it is taken off
+                        // first, so another pass through beginThread adds no second one.
+                        c.ContactInformationChanged -= c_ContactInformationChanged;
+                        c.ContactInformationChanged += c_ContactInformationChanged;
                     }
                     catch { }
                 }), DispatcherPriority.DataBind, null);
@@ -243,6 +242,8 @@ namespace Skype4bControls
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            // Loaded attaches the handler again when the control comes back.
+            if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
         }
 
 
@@ -250,6 +251,8 @@ namespace Skype4bControls
         {
             try
             {
+                // A reload replaces the subscription, so the previous one is ended first.
+                if (cs != null) { cs.Unsubscribe(); }
                 cs = lyncClient.ContactManager.CreateSubscription();
                 cs.AddContact(c);
                 List<ContactInformationType> cList = new List<ContactInformationType>();
@@ -327,6 +330,8 @@ namespace Skype4bControls
                                 bitmapI.DecodePixelHeight = Convert.ToInt32(corner) * 2;
                                 bitmapI.DecodePixelWidth = Convert.ToInt32(corner) * 2;
                                 bitmapI.BeginInit();
+                                // Decoded at EndInit, before the using block disposes the stream.
+                                bitmapI.CacheOption = BitmapCacheOption.OnLoad;
                                 bitmapI.StreamSource = stream;
                                 bitmapI.EndInit();
                                 // Kept so beginThread can reuse the decoded photo instead of the

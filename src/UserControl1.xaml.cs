@@ -112,13 +112,19 @@ namespace Skype4bControls
         private Dispatcher dispatcher;
         /// <summary>
         /// Asks the running client on each change; GetClient throws when the client is not running,
-        /// and the exception reaches the property setter.
+        /// and then the contact is left for Loaded to look up.
         /// </summary>
         public static void textChangedCallBack(DependencyObject property, DependencyPropertyChangedEventArgs args)
         {
-            
-            LyncClient lyncClient = LyncClient.GetClient();
-            ((UserControl1)property).c = lyncClient.ContactManager.GetContactByUri((string)args.NewValue);
+            try
+            {
+                LyncClient lyncClient = LyncClient.GetClient();
+                ((UserControl1)property).c = lyncClient.ContactManager.GetContactByUri((string)args.NewValue);
+            }
+            catch
+            {
+
+            }
         }
 
 
@@ -262,8 +268,9 @@ namespace Skype4bControls
 
                         }
 
-                        // Subscribed after the first status pass; each reload adds another handler
-                        // to the same contact, so updates then run once per subscription.
+                        // Subscribed after the first status pass; the handler is taken off first, so
+                        // a reload adds no second one to the same contact.
+                        c.ContactInformationChanged -= c_ContactInformationChanged;
                         c.ContactInformationChanged += c_ContactInformationChanged;
                     }
                     catch
@@ -307,7 +314,8 @@ namespace Skype4bControls
         }
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
-
+            // Loaded attaches the handler again when the control comes back.
+            if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
         }
 
         private void UserControl_Initialized(object sender, EventArgs e)
@@ -316,12 +324,13 @@ namespace Skype4bControls
         }
         /// <summary>
         /// The subscription is kept in a field so it is not dropped while this control is alive; a
-        /// reload replaces it.
+        /// reload ends it and replaces it.
         /// </summary>
         private void subscribe()
         {
             try
             {
+                if (cs != null) { cs.Unsubscribe(); }
                 cs = lyncClient.ContactManager.CreateSubscription();
                 cs.AddContact(c);
                 List<ContactInformationType> forGetCI = new List<ContactInformationType>();
@@ -440,6 +449,9 @@ namespace Skype4bControls
                                     bigImage.DecodePixelHeight = Convert.ToInt32(corner) * 2;
                                     bigImage.DecodePixelWidth = Convert.ToInt32(corner) * 2;
                                     bigImage.BeginInit();
+                                    // Decoded at EndInit, before the using block disposes the
+                                    // stream.
+                                    bigImage.CacheOption = BitmapCacheOption.OnLoad;
                                     bigImage.StreamSource = photoStream;
                                     bigImage.EndInit();
                                     // Kept so a later reload can show the last photo before the

@@ -121,6 +121,10 @@ namespace Microsoft.Lync.Model
         public void Subscribe(ContactSubscriptionRefreshRate refreshRate, IEnumerable<ContactInformationType> types)
         {
         }
+
+        public void Unsubscribe()
+        {
+        }
     }
 
     public class ContactInformationChangedEventArgs : EventArgs
