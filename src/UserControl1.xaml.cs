@@ -486,7 +486,7 @@ namespace Skype4bControls
 
         /// <summary>
         /// Runs the whole Loaded sequence again with null arguments, which also resubscribes and
-        /// adds another event handler.
+        /// attaches the event handler again.
         /// </summary>
         public void reloadStatus()
         {
