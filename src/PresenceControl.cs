@@ -190,15 +190,15 @@ namespace Skype4bControls
             // Unmatched values fall back to "Away". Several values map to the same label, so the
             // conversion from the label back through getAvail is not one-to-one.
             string ret = "Away";
-            if ((int)a == 3500) { ret = "Available"; }
-            if ((int)a == 6500) { ret = "Busy"; }
-            if ((int)a == 15500) { ret = "Away"; }
-            if ((int)a == 9500) { ret = "Do Not Disturb"; }
-            if ((int)a == 12500) { ret = "Be Right Back"; }
-            if ((int)a == 18500) { ret = "Offline"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.Free) { ret = "Available"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.Busy) { ret = "Busy"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.Away) { ret = "Away"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.DoNotDisturb) { ret = "Do Not Disturb"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.TemporarilyAway) { ret = "Be Right Back"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.Offline) { ret = "Offline"; }
             if (a == Microsoft.Lync.Model.ContactAvailability.None) { ret = "Reset Status"; }
-            if ((int)a == 5000) { ret = "Away"; }
-            if ((int)a == 7500) { ret = "Busy"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.FreeIdle) { ret = "Away"; }
+            if (a == Microsoft.Lync.Model.ContactAvailability.BusyIdle) { ret = "Busy"; }
             return ret;
         }
 

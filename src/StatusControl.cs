@@ -283,7 +283,7 @@ namespace Skype4bControls
         {
             try
             {
-                object oa = c.GetContactInformation(ContactInformationType.Availability);
+                object availability = c.GetContactInformation(ContactInformationType.Availability);
 
 
                 // Any availability not matched below, or a failed cast, leaves the offline icon.
@@ -291,12 +291,11 @@ namespace Skype4bControls
                 try
                 {
 
-                    // The raw availability values are compared as integers. Several values share
-                    // the away and busy icons.
-                    if ((int)(Microsoft.Lync.Model.ContactAvailability)oa == 15500 | (int)(Microsoft.Lync.Model.ContactAvailability)oa == 12500 | (int)(Microsoft.Lync.Model.ContactAvailability)oa == 5000) { bmP = iconLyncAway; }
-                    if ((int)(Microsoft.Lync.Model.ContactAvailability)oa == 6500 | (int)(Microsoft.Lync.Model.ContactAvailability)oa == 7500) { bmP = iconLyncBusy; }
-                    if ((int)(Microsoft.Lync.Model.ContactAvailability)oa == 3500) { bmP = iconLyncIn; }
-                    if ((int)(Microsoft.Lync.Model.ContactAvailability)oa == 9500) { bmP = iconLyncDND; }
+                    // Several availability values share the away and busy icons.
+                    if ((ContactAvailability)availability == ContactAvailability.Away | (ContactAvailability)availability == ContactAvailability.TemporarilyAway | (ContactAvailability)availability == ContactAvailability.FreeIdle) { bmP = iconLyncAway; }
+                    if ((ContactAvailability)availability == ContactAvailability.Busy | (ContactAvailability)availability == ContactAvailability.BusyIdle) { bmP = iconLyncBusy; }
+                    if ((ContactAvailability)availability == ContactAvailability.Free) { bmP = iconLyncIn; }
+                    if ((ContactAvailability)availability == ContactAvailability.DoNotDisturb) { bmP = iconLyncDND; }
                     try
                     {
                         // An "Out of Office" activity overrides every availability icon. A null
