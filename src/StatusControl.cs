@@ -195,17 +195,17 @@ namespace Skype4bControls
                         {
                             // The badge is a quarter of the photo height, clipped to a circle. For
                             // a 48 photo that is 12, with radius 6, on a 16x16 white backing.
-                            double newHeight = Convert.ToDouble(userPhoto.Height / 4);
-                            double newHeightCenter = Convert.ToDouble(newHeight / 2);
+                            double newHeight = userPhoto.Height / 4;
+                            double newHeightCenter = newHeight / 2;
                             statusPhoto.Height = newHeight;
                             statusPhoto.Width = newHeight;
                             whitePhoto.Height = newHeight + 4;
                             whitePhoto.Width = newHeight + 4;
 
                             EllipseGeometry myElipseGeothumb = new EllipseGeometry();
-                            myElipseGeothumb.RadiusX = Convert.ToDouble(newHeightCenter);
-                            myElipseGeothumb.RadiusY = Convert.ToDouble(newHeightCenter);
-                            myElipseGeothumb.Center = new System.Windows.Point(Convert.ToDouble(newHeightCenter), Convert.ToDouble(newHeightCenter));
+                            myElipseGeothumb.RadiusX = newHeightCenter;
+                            myElipseGeothumb.RadiusY = newHeightCenter;
+                            myElipseGeothumb.Center = new System.Windows.Point(newHeightCenter, newHeightCenter);
 
                             statusPhoto.Clip = myElipseGeothumb;
                         }

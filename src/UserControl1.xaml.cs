@@ -248,18 +248,18 @@ namespace Skype4bControls
                         {
                             // Badge is a quarter of the photo height: a 48 px photo gives a 12 px
                             // badge, clipped by a 6 px circle, on a 16 px white backing.
-                            Double gridsize = Convert.ToDouble(userPhoto.Height / 4);
-                            Double gridhalf = Convert.ToDouble(gridsize / 2);
+                            Double gridsize = userPhoto.Height / 4;
+                            Double gridhalf = gridsize / 2;
                             statusPhoto.Height = gridsize;
                             statusPhoto.Width = gridsize;
 
                             whitePhoto.Height = gridsize + 4;
                             whitePhoto.Width = gridsize + 4;
                             EllipseGeometry elliGeo = new EllipseGeometry();
-                            elliGeo.RadiusX = Convert.ToDouble(gridhalf);
-                            elliGeo.RadiusY = Convert.ToDouble(gridhalf);
+                            elliGeo.RadiusX = gridhalf;
+                            elliGeo.RadiusY = gridhalf;
 
-                            elliGeo.Center = new System.Windows.Point(Convert.ToDouble(gridhalf), Convert.ToDouble(gridhalf));
+                            elliGeo.Center = new System.Windows.Point(gridhalf, gridhalf);
 
                             statusPhoto.Clip = elliGeo;
                         }
