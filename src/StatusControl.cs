@@ -128,16 +128,16 @@ namespace Skype4bControls
                     c = lyncClient.ContactManager.GetContactByUri(lyncSource);
                 }
                 catch { }
-                EllipseGeometry myElipseGeothumb = new EllipseGeometry();
+                EllipseGeometry ellipseClip = new EllipseGeometry();
                 // corner is both the radius and the centre offset of the round clip. For example,
                 // corner "24" gives a circle of radius 24 centred at (24,24), which fills a 48x48
                 // photo. An empty or non-numeric corner throws here, and the catch skips the rest
                 // of Loaded.
-                myElipseGeothumb.RadiusX = Convert.ToDouble(corner);
-                myElipseGeothumb.RadiusY = Convert.ToDouble(corner);
-                myElipseGeothumb.Center = new System.Windows.Point(Convert.ToDouble(corner), Convert.ToDouble(corner));
+                ellipseClip.RadiusX = Convert.ToDouble(corner);
+                ellipseClip.RadiusY = Convert.ToDouble(corner);
+                ellipseClip.Center = new System.Windows.Point(Convert.ToDouble(corner), Convert.ToDouble(corner));
 
-                userPhoto.Clip = myElipseGeothumb;
+                userPhoto.Clip = ellipseClip;
                 userPhoto.Height = Convert.ToDouble(picHeight);
                 userPhoto.Width = Convert.ToDouble(picWidth);
                 // Adds 4 to each dimension beyond the photo size, e.g. 48 becomes 52.
@@ -195,19 +195,19 @@ namespace Skype4bControls
                         {
                             // The badge is a quarter of the photo height, clipped to a circle. For
                             // a 48 photo that is 12, with radius 6, on a 16x16 white backing.
-                            double newHeight = userPhoto.Height / 4;
-                            double newHeightCenter = newHeight / 2;
-                            statusPhoto.Height = newHeight;
-                            statusPhoto.Width = newHeight;
-                            whitePhoto.Height = newHeight + 4;
-                            whitePhoto.Width = newHeight + 4;
+                            double badgeSize = userPhoto.Height / 4;
+                            double badgeRadius = badgeSize / 2;
+                            statusPhoto.Height = badgeSize;
+                            statusPhoto.Width = badgeSize;
+                            whitePhoto.Height = badgeSize + 4;
+                            whitePhoto.Width = badgeSize + 4;
 
-                            EllipseGeometry myElipseGeothumb = new EllipseGeometry();
-                            myElipseGeothumb.RadiusX = newHeightCenter;
-                            myElipseGeothumb.RadiusY = newHeightCenter;
-                            myElipseGeothumb.Center = new System.Windows.Point(newHeightCenter, newHeightCenter);
+                            EllipseGeometry ellipseClip = new EllipseGeometry();
+                            ellipseClip.RadiusX = badgeRadius;
+                            ellipseClip.RadiusY = badgeRadius;
+                            ellipseClip.Center = new System.Windows.Point(badgeRadius, badgeRadius);
 
-                            statusPhoto.Clip = myElipseGeothumb;
+                            statusPhoto.Clip = ellipseClip;
                         }
                         catch { }
                         // The change handler is attached after the badge is sized; it is taken off

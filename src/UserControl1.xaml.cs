@@ -164,13 +164,13 @@ namespace Skype4bControls
                 // Clips the photo to a circle whose radius and centre both equal corner, so corner
                 // should be half of picWidth and picHeight; with 48x48 and corner 24 the circle
                 // fills the image.
-                EllipseGeometry elliGeo = new EllipseGeometry();
-                elliGeo.RadiusX = Convert.ToDouble(corner);
-                elliGeo.RadiusY = Convert.ToDouble(corner);
+                EllipseGeometry ellipseClip = new EllipseGeometry();
+                ellipseClip.RadiusX = Convert.ToDouble(corner);
+                ellipseClip.RadiusY = Convert.ToDouble(corner);
 
-                elliGeo.Center = new System.Windows.Point(Convert.ToDouble(corner), Convert.ToDouble(corner));
+                ellipseClip.Center = new System.Windows.Point(Convert.ToDouble(corner), Convert.ToDouble(corner));
 
-                userPhoto.Clip = elliGeo;
+                userPhoto.Clip = ellipseClip;
              
 
                 userPhoto.Height = Convert.ToDouble(this.picHeight);
@@ -248,20 +248,20 @@ namespace Skype4bControls
                         {
                             // Badge is a quarter of the photo height: a 48 px photo gives a 12 px
                             // badge, clipped by a 6 px circle, on a 16 px white backing.
-                            Double gridsize = userPhoto.Height / 4;
-                            Double gridhalf = gridsize / 2;
-                            statusPhoto.Height = gridsize;
-                            statusPhoto.Width = gridsize;
+                            Double badgeSize = userPhoto.Height / 4;
+                            Double badgeRadius = badgeSize / 2;
+                            statusPhoto.Height = badgeSize;
+                            statusPhoto.Width = badgeSize;
 
-                            whitePhoto.Height = gridsize + 4;
-                            whitePhoto.Width = gridsize + 4;
-                            EllipseGeometry elliGeo = new EllipseGeometry();
-                            elliGeo.RadiusX = gridhalf;
-                            elliGeo.RadiusY = gridhalf;
+                            whitePhoto.Height = badgeSize + 4;
+                            whitePhoto.Width = badgeSize + 4;
+                            EllipseGeometry ellipseClip = new EllipseGeometry();
+                            ellipseClip.RadiusX = badgeRadius;
+                            ellipseClip.RadiusY = badgeRadius;
 
-                            elliGeo.Center = new System.Windows.Point(gridhalf, gridhalf);
+                            ellipseClip.Center = new System.Windows.Point(badgeRadius, badgeRadius);
 
-                            statusPhoto.Clip = elliGeo;
+                            statusPhoto.Clip = ellipseClip;
                         }
                         catch
                         {
