@@ -128,30 +128,30 @@ namespace Skype4bControls
                 subscription = p_lyncClient.ContactManager.CreateSubscription();
                 subscription.AddContact(c);
 
-                List<ContactInformationType> el = new List<ContactInformationType>();
-                el.Add(ContactInformationType.Availability);
-                el.Add(ContactInformationType.Activity);
-                el.Add(ContactInformationType.Department);
-                el.Add(ContactInformationType.CurrentCalendarState);
-                el.Add(ContactInformationType.LocationContexts);
-                el.Add(ContactInformationType.DisplayName);
-                el.Add(ContactInformationType.PrimaryEmailAddress);
-                el.Add(ContactInformationType.Title);
-                el.Add(ContactInformationType.TimeZone);
-                el.Add(ContactInformationType.Location);
-                el.Add(ContactInformationType.LocalityName);
-                el.Add(ContactInformationType.NextCalendarStateStartTime);
-                el.Add(ContactInformationType.ContactEndpoints);
-                el.Add(ContactInformationType.RawPhones);
-                el.Add(ContactInformationType.Capabilities);
-                el.Add(ContactInformationType.IdleStartTime);
-                el.Add(ContactInformationType.GroupIds);
-                el.Add(ContactInformationType.PhotoUri);
-                el.Add(ContactInformationType.FirstName);
-                el.Add(ContactInformationType.LastName);
+                List<ContactInformationType> forGetCI = new List<ContactInformationType>();
+                forGetCI.Add(ContactInformationType.Availability);
+                forGetCI.Add(ContactInformationType.Activity);
+                forGetCI.Add(ContactInformationType.Department);
+                forGetCI.Add(ContactInformationType.CurrentCalendarState);
+                forGetCI.Add(ContactInformationType.LocationContexts);
+                forGetCI.Add(ContactInformationType.DisplayName);
+                forGetCI.Add(ContactInformationType.PrimaryEmailAddress);
+                forGetCI.Add(ContactInformationType.Title);
+                forGetCI.Add(ContactInformationType.TimeZone);
+                forGetCI.Add(ContactInformationType.Location);
+                forGetCI.Add(ContactInformationType.LocalityName);
+                forGetCI.Add(ContactInformationType.NextCalendarStateStartTime);
+                forGetCI.Add(ContactInformationType.ContactEndpoints);
+                forGetCI.Add(ContactInformationType.RawPhones);
+                forGetCI.Add(ContactInformationType.Capabilities);
+                forGetCI.Add(ContactInformationType.IdleStartTime);
+                forGetCI.Add(ContactInformationType.GroupIds);
+                forGetCI.Add(ContactInformationType.PhotoUri);
+                forGetCI.Add(ContactInformationType.FirstName);
+                forGetCI.Add(ContactInformationType.LastName);
 
                 // High refresh rate keeps presence and calendar current while the card is open.
-                subscription.Subscribe(ContactSubscriptionRefreshRate.High, el);
+                subscription.Subscribe(ContactSubscriptionRefreshRate.High, forGetCI);
 
             }
             catch
@@ -233,21 +233,21 @@ namespace Skype4bControls
                     try
                     {
                         string dtime = " ";
-                        DateTime until = (DateTime)c.GetContactInformation(ContactInformationType.IdleStartTime);
+                        DateTime idleStart = (DateTime)c.GetContactInformation(ContactInformationType.IdleStartTime);
                         // The span is now minus the idle start. For example, an idle start 90
                         // minutes ago gives 1.5 hours, which rounds to "2 Hours"; 30 minutes ago
                         // gives "30 Minutes".
-                        TimeSpan until_span = DateTime.Now.Subtract(until);
+                        TimeSpan idleSpan = DateTime.Now.Subtract(idleStart);
                         // Only spans over one hour are shown in hours; exactly one hour or less is
                         // shown in minutes.
-                        if (until_span.TotalHours > 1)
+                        if (idleSpan.TotalHours > 1)
                         {
-                            int hou = Convert.ToInt32(until_span.TotalHours);
-                            dtime = hou.ToString() + " Hours  ";
+                            int hours = Convert.ToInt32(idleSpan.TotalHours);
+                            dtime = hours.ToString() + " Hours  ";
                         }
                         else
                         {
-                            dtime = Convert.ToInt32(until_span.TotalMinutes).ToString() + " Minutes  ";
+                            dtime = Convert.ToInt32(idleSpan.TotalMinutes).ToString() + " Minutes  ";
                         }
                         // dtime is always set by one of the branches, so this check always passes.
                         if (!string.IsNullOrEmpty(dtime)) { userStatus.Text += dtime; }
