@@ -107,7 +107,7 @@ namespace Skype4bControls
                 c = p_lyncClient.ContactManager.GetContactByUri(lyncSource);
                 // The event can arrive on a client thread; the handler only marshals to the
                 // dispatcher.
-                c.ContactInformationChanged += new EventHandler<ContactInformationChangedEventArgs>(c_ContactInformationChanged);
+                c.ContactInformationChanged += c_ContactInformationChanged;
                 subscribe();
               
                 // Three refreshes 500 ms apart cover the time the subscription needs before the

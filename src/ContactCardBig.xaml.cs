@@ -86,7 +86,7 @@ namespace Skype4bControls
                 // previous contact first, so repeated loads through reloadStatus add no second one.
                 if (c != null) { c.ContactInformationChanged -= c_ContactInformationChanged; }
                 c = p_lyncClient.ContactManager.GetContactByUri(lyncSource);
-                c.ContactInformationChanged += new EventHandler<ContactInformationChangedEventArgs>(c_ContactInformationChanged);
+                c.ContactInformationChanged += c_ContactInformationChanged;
                 // The URI is shown until the display name arrives.
                 userName.Text = c.Uri;
                 subscribe();
@@ -422,7 +422,6 @@ namespace Skype4bControls
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
-                        return;
                     }, null);
             }
             catch
@@ -441,7 +440,6 @@ namespace Skype4bControls
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
-                        return;
                     }, null);
             }
             catch
@@ -460,7 +458,6 @@ namespace Skype4bControls
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
-                        return;
                     }, null);
             }
             catch
@@ -522,10 +519,7 @@ namespace Skype4bControls
                             ep = endpoint;
                         }
                     }
-                    {
-                        string s = ep.Uri;
-                        st.Add(s);
-                    }
+                    st.Add(ep.Uri);
 
                 }
                 catch
@@ -538,7 +532,6 @@ namespace Skype4bControls
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
-                        return;
                     }, null);
             }
             catch
@@ -562,10 +555,7 @@ namespace Skype4bControls
                             ep = endpoint;
                         }
                     }
-                    {
-                        string s = ep.Uri;
-                        st.Add(s);
-                    }
+                    st.Add(ep.Uri);
 
                 }
                 catch
@@ -576,7 +566,6 @@ namespace Skype4bControls
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
-                        return;
                     }, null);
             }
             catch
@@ -615,10 +604,7 @@ namespace Skype4bControls
                             ep = endpoint;
                         }
                     }
-                    {
-                        string s = ep.Uri;
-                        st.Add(s);
-                    }
+                    st.Add(ep.Uri);
 
                 }
                 catch
@@ -629,7 +615,6 @@ namespace Skype4bControls
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
-                        return;
                     }, null);
             }
             catch
