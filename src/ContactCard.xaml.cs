@@ -348,11 +348,11 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> modalityList = new List<string>();
-                modalityList.Add(c.Uri);
+                List<string> participants = new List<string>();
+                participants.Add(c.Uri);
                 // Automation starts the conversation in the client's own window; failures in Begin
                 // or End are swallowed, so a click can do nothing visibly.
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Video, modalityList, null, ar => {
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Video, participants, null, ar => {
                     try
                     {
                         LyncClient.GetAutomation().EndStartConversation(ar);
@@ -375,9 +375,9 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> modalityList = new List<string>();
-                modalityList.Add(c.Uri);
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, modalityList, null, ar => {
+                List<string> participants = new List<string>();
+                participants.Add(c.Uri);
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, participants, null, ar => {
                     try
                     {
                         LyncClient.GetAutomation().EndStartConversation(ar);
@@ -398,9 +398,9 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> modalityList = new List<string>();
-                modalityList.Add(c.Uri);
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.InstantMessage, modalityList, null, ar => {
+                List<string> participants = new List<string>();
+                participants.Add(c.Uri);
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.InstantMessage, participants, null, ar => {
                     try
                     {
                         LyncClient.GetAutomation().EndStartConversation(ar);

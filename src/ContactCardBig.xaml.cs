@@ -260,14 +260,14 @@ namespace Skype4bControls
 
                     try
                     {
-                        ContactCalendarState st = ContactCalendarState.Unknown;
+                        ContactCalendarState state = ContactCalendarState.Unknown;
                         // If the next calendar start time cannot be read, the cast throws and the
                         // calendar line keeps its previous text rather than showing "No Calendar".
                         DateTime until = (DateTime)c.GetContactInformation(ContactInformationType.NextCalendarStateStartTime);
                         bool isOn = false;
                         try
                         {
-                            st = (ContactCalendarState)c.GetContactInformation(ContactInformationType.CurrentCalendarState);
+                            state = (ContactCalendarState)c.GetContactInformation(ContactInformationType.CurrentCalendarState);
                             isOn = true;
                         }
                         catch
@@ -278,7 +278,7 @@ namespace Skype4bControls
                         if (isOn)
                         {
                             // The next state start time is converted to local time before display.
-                            userCalendar.Text = st.ToString() + " until " + until.ToLocalTime().ToString();
+                            userCalendar.Text = state.ToString() + " until " + until.ToLocalTime().ToString();
                             userCalendar.Text = userCalendar.Text.Trim();
                         }
                         else
@@ -412,13 +412,13 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> st = new List<string>();
-                st.Add(c.Uri);
+                List<string> participants = new List<string>();
+                participants.Add(c.Uri);
 
                 // The conversation is started through the Automation API, which opens the standard
                 // Lync conversation window. Exceptions from ending the call are swallowed so that
                 // a failed start never reaches the SDK callback thread.
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Video, st, null, ar =>
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Video, participants, null, ar =>
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
@@ -433,10 +433,10 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> st = new List<string>();
-                st.Add(c.Uri);
+                List<string> participants = new List<string>();
+                participants.Add(c.Uri);
 
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, st, null, ar =>
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, participants, null, ar =>
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
@@ -451,10 +451,10 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> st = new List<string>();
-                st.Add(c.Uri);
+                List<string> participants = new List<string>();
+                participants.Add(c.Uri);
 
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.InstantMessage, st, null, ar =>
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.InstantMessage, participants, null, ar =>
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
@@ -505,7 +505,7 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> st = new List<string>();
+                List<string> participants = new List<string>();
 
                 ContactEndpoint ep = null;
                 try
@@ -519,16 +519,16 @@ namespace Skype4bControls
                             ep = endpoint;
                         }
                     }
-                    st.Add(ep.Uri);
+                    participants.Add(ep.Uri);
 
                 }
                 catch
                 {
                 }
 
-                // If no work phone endpoint exists, st stays empty when the conversation is
-                // started.
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, st, null, ar =>
+                // If no work phone endpoint exists, participants stays empty when the
+                // conversation is started.
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, participants, null, ar =>
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
@@ -543,7 +543,7 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> st = new List<string>();
+                List<string> participants = new List<string>();
 
                 ContactEndpoint ep = null;
                 try
@@ -555,14 +555,14 @@ namespace Skype4bControls
                             ep = endpoint;
                         }
                     }
-                    st.Add(ep.Uri);
+                    participants.Add(ep.Uri);
 
                 }
                 catch
                 {
                 }
 
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, st, null, ar =>
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, participants, null, ar =>
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
@@ -592,7 +592,7 @@ namespace Skype4bControls
         {
             try
             {
-                List<string> st = new List<string>();
+                List<string> participants = new List<string>();
 
                 ContactEndpoint ep = null;
                 try
@@ -604,14 +604,14 @@ namespace Skype4bControls
                             ep = endpoint;
                         }
                     }
-                    st.Add(ep.Uri);
+                    participants.Add(ep.Uri);
 
                 }
                 catch
                 {
                 }
 
-                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, st, null, ar =>
+                LyncClient.GetAutomation().BeginStartConversation(AutomationModalities.Audio, participants, null, ar =>
                     {
                         try { LyncClient.GetAutomation().EndStartConversation(ar); }
                         catch { }
