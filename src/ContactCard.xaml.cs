@@ -267,7 +267,7 @@ namespace Skype4bControls
 
                             // Time is converted to local time before display; the state enum's
                             // name is shown as is.
-                            userCalendar.Text = (state.ToString() )+ " until " + date.ToLocalTime().ToString();
+                            userCalendar.Text = state.ToString() + " until " + date.ToLocalTime().ToString();
                             userCalendar.Text = userCalendar.Text.Trim();
                         }
                         else

@@ -10,7 +10,6 @@ namespace Skype4bControls
     using System.Windows.Media;
     using System.Windows.Media.Animation;
     using System.Windows.Threading;
-    using Skype4bControls;
     using System.Threading;
     using System.Threading.Tasks;
 
